@@ -28,8 +28,8 @@ public partial class MainWindow
   private void BeginRecentSession(bool isPeer, bool viewingPeer, string? participant)
   {
     var direction = !isPeer
-      ? RecentSessionDirection.Support
-      : viewingPeer ? RecentSessionDirection.Outgoing : RecentSessionDirection.Incoming;
+      ? RecentSessionDirection.TechnicianIncoming
+      : viewingPeer ? RecentSessionDirection.DeviceOutgoing : RecentSessionDirection.DeviceIncoming;
     activeHistory = new(DateTimeOffset.UtcNow, direction, RecentSessionStore.CleanParticipant(participant));
   }
 

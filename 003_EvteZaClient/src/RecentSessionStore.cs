@@ -1,12 +1,17 @@
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace EvteZa.Client;
 
+/// <summary>
+/// Which side of a support session this record was on.
+/// </summary>
 internal enum RecentSessionDirection
 {
-    Outgoing,
-    Incoming,
+    DeviceIncoming,
+    DeviceOutgoing,
+    TechnicianIncoming
 }
 
 internal enum RecentSessionOutcome
@@ -21,6 +26,7 @@ internal enum RecentSessionOutcome
     Failed,
     OwnerShutdown,
     FixedAccessRevoked,
+    AccessRevoked,
 }
 
 /// <summary>

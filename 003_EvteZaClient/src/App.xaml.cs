@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace EvteZa.Client;
+
+public partial class App : Application
+{
+}
