@@ -37,8 +37,8 @@ public partial class MainWindow : Window
       }
     }
 
-    // Ticks once a second to redraw the PIN countdown. It is created stopped, so nothing here
-    // starts it.
+    // Ticks once a second to redraw the PIN countdown. It stays stopped until RegisterCredentials
+    // shows the first credentials.
     pinTimer = new(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => RefreshCredentials(), Dispatcher);
     pinTimer.Stop();
     TransferList.ItemsSource = transfers;
@@ -291,6 +291,7 @@ public partial class MainWindow : Window
     // A new PIN is usable again and starts hidden.
     pinUsable = true;
     pinVisible = false;
+    pinTimer.Start();
     UpdateControls();
   }
 
