@@ -101,3 +101,38 @@ public class OutgoingPeerRequestTests
         Assert.True(request.Confirmed);
     }
 }
+
+public class ClientSettingsTests
+{
+    [Fact]
+    public void TheLanguageIsSavedAndRestoredAtTheNextStartAndABrokenFileGivesDefaults()
+    {
+        var folder = Directory.CreateTempSubdirectory("evteza-settings-").FullName;
+        // The settings folder is resolved once per process, on first use; no other test uses it.
+        Environment.SetEnvironmentVariable("EVTEZA_SETTINGS_DIR", folder);
+        try
+        {
+            Assert.Null(ClientSettings.Load().Language);
+            (ClientSettings.Load() with { Language = "de-DE" }).Save();
+            Assert.Equal("de-DE", ClientSettings.Load().Language);
+            Assert.Equal(["client-settings.json"], Directory.GetFiles(folder).Select(Path.GetFileName));
+
+            File.WriteAllText(Path.Combine(folder, "client-settings.json"), "{");
+            Assert.Null(ClientSettings.Load().Language);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void AFixedAccessPreferenceNeedsScreenAValidPasswordAndBothGrantsForTheFileClipboard()
+    {
+        const string password = "correct horse battery";
+        Assert.True(new FixedAccessPreference(password, new Grants(true, false, true, true), true).IsValid);
+        Assert.False(new FixedAccessPreference(password, new Grants(false, false, true, true), false).IsValid);
+        Assert.False(new FixedAccessPreference("short", new Grants(true, false, false, false), false).IsValid);
+        Assert.False(new FixedAccessPreference(password, new Grants(true, false, true, false), true).IsValid);
+    }
+}

@@ -143,6 +143,23 @@ public sealed class SignalingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ATechniciansRequestTakesTheSupportPath()
+    {
+        var target = await RegisterAsync("Ada");
+        var technician = new SignalingClient(broker.Address, true);
+        clients.Add(technician);
+        await technician.ConnectAsync(Timeout());
+        await technician.InvokeAsync<Registration>("register", new Register("Tess", null, true), Timeout());
+        var body = new { target.Registration.ConnectionId, target.Registration.Pin, grants = Requested };
+        var sessionId = (await technician.InvokeAsync<ConnectResult>("connect", body, Timeout())).SessionId;
+
+        Assert.Equal(new ConsentRequest(sessionId, "Tess", Requested), await target.NextAsync<ConsentRequest>("consent"));
+        await target.InvokeAsync<JsonElement>("decide", new { sessionId, accepted = true, grants = Approved });
+        var shared = await target.NextAsync<SessionUpdate>("session");
+        Assert.Equal(("accepted", Approved, "Tess", false, null), (shared.State, shared.Grants, shared.TechnicianName, shared.IsPeer, shared.FreeSessionEndsAt));
+    }
+
+    [Fact]
     public async Task EndingOrDroppingASessionEndsItForBothSides()
     {
         var target = await RegisterAsync("Ada");
