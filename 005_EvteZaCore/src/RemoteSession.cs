@@ -502,7 +502,15 @@ public sealed class RemoteSession : IAsyncDisposable
                 var folder = Batch(offered.Batch, body.Count).Folder;
                 Directory.CreateDirectory(folder);
                 SetFileClipboardStatus(FileClipboardStatus.Transferring);
-                await AcceptFileAsync(offered.Id, Path.Combine(folder, offered.Name));
+                try
+                {
+                    await AcceptFileAsync(offered.Id, Path.Combine(folder, offered.Name));
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    // Two copied files of the same name, or a temporary folder that can't be written.
+                    await FailAsync(offered);
+                }
                 break;
             case "file-accept" when transfer is { Outgoing: true, Sending: null }:
                 transfer.Sending = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
@@ -579,7 +587,11 @@ public sealed class RemoteSession : IAsyncDisposable
         string[] files;
         lock (_gate)
         {
-            var batch = Batch(transfer.Batch, 0);
+            // A batch that lost a file has failed already.
+            if (!_batches.TryGetValue(transfer.Batch, out var batch))
+            {
+                return;
+            }
             batch.Files.Add(transfer.Path!);
             if (batch.Files.Count < batch.Count)
             {
