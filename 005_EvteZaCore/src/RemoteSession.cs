@@ -22,7 +22,6 @@ public sealed class RemoteSession : IAsyncDisposable
 
     private readonly SignalingClient _socket;
     private readonly string _sessionId;
-    private readonly bool _viewer;
     private readonly SessionAuthorization _authorization;
     private readonly Channel<PeerSignal> _incoming = Channel.CreateUnbounded<PeerSignal>(new() { SingleReader = true });
     private readonly CancellationTokenSource _lifetime = new();
@@ -45,7 +44,6 @@ public sealed class RemoteSession : IAsyncDisposable
     {
         _socket = socket;
         _sessionId = session.SessionId;
-        _viewer = viewer;
         _authorization = new(session.Grants);
         _remoteControlEnabled = session.Grants.Control;
         Device = viewer ? null : new ScreenDevice();
@@ -157,7 +155,7 @@ public sealed class RemoteSession : IAsyncDisposable
     /// <summary>Tells the shared side whether the viewer's input is active.</summary>
     public void SetControlEnabled(bool active)
     {
-        if (_viewer && _connected)
+        if (Device is null && _connected)
         {
             SendQuietly("control", new Body(Enabled: active));
         }
