@@ -64,7 +64,7 @@ public partial class MainWindow
 
   private static bool IsHistoryStorageError(Exception error) =>
     error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or
-      ArgumentException or WaitHandleCannotBeOpenedException;
+      ArgumentException or WaitHandleCannotBeOpenedException or InvalidDataException;
 
   private sealed record ActiveHistory(
     DateTimeOffset StartedAt,
