@@ -45,6 +45,7 @@ public sealed class RemoteSession : IAsyncDisposable
         _socket = socket;
         _sessionId = session.SessionId;
         _authorization = new(session.Grants);
+        _clipboardEnabled = session.Grants.Clipboard;
         _remoteControlEnabled = session.Grants.Control;
         Device = viewer ? null : new ScreenDevice();
         // The clipboard is WPF's and lives on this (the UI) thread.
@@ -197,7 +198,10 @@ public sealed class RemoteSession : IAsyncDisposable
         }
     }
 
-    /// <summary>Tells the peer, revokes the grants, stops capture and removes partly received files.</summary>
+    /// <summary>
+    /// Revokes the grants, stops capture and removes partly received files. The peer learns of the
+    /// end from the broker's session update once this side sends "end".
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _closed, 2) == 2)
@@ -209,17 +213,6 @@ public sealed class RemoteSession : IAsyncDisposable
         _authorization.Revoke();
         Device?.Stop();
         _fileClipboard?.Dispose();
-        if (_started)
-        {
-            try
-            {
-                await SendAsync("bye", null);
-            }
-            catch (Exception exception) when (IsSendFailure(exception))
-            {
-                // The peer also learns of the end from the broker.
-            }
-        }
         _incoming.Writer.TryComplete();
         await _lifetime.CancelAsync();
         await _processing;
@@ -247,8 +240,8 @@ public sealed class RemoteSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// For messages that void methods send. A failure is only traced: a lost socket or peer ends the
-    /// session through rtc_disconnected anyway.
+    /// For messages that void methods send. A failure is only traced: a lost socket ends the
+    /// session through rtc_disconnected, a lost peer through the broker's session update.
     /// </summary>
     private void SendQuietly(string kind, Body body) => _ = SendAsync(kind, body).ContinueWith(
         task => Trace.TraceWarning("Session message {0} failed ({1}).", kind, task.Exception?.InnerException?.GetType().Name),
@@ -296,7 +289,7 @@ public sealed class RemoteSession : IAsyncDisposable
 
     private void OnDisconnected() => Close();
 
-    /// <summary>The peer left or the socket dropped: reported once, and never after DisposeAsync.</summary>
+    /// <summary>This side's signaling socket dropped: reported once, and never after DisposeAsync.</summary>
     private void Close()
     {
         if (Interlocked.CompareExchange(ref _closed, 1, 0) == 0)
@@ -349,9 +342,6 @@ public sealed class RemoteSession : IAsyncDisposable
                 return;
             case "ready":
                 await ConnectedAsync();
-                return;
-            case "bye":
-                Close();
                 return;
         }
         // Everything else needs the handshake done and the feature's grant on this side.
@@ -471,7 +461,8 @@ public sealed class RemoteSession : IAsyncDisposable
         {
             _transfers[transfer.Id] = transfer;
         }
-        Progress(transfer, "offered");
+        // Sending from the start, so the sender may withdraw an offer the peer hasn't answered.
+        Progress(transfer, "sending");
         await SendAsync("file-offer", new Body(Id: transfer.Id, Name: transfer.Name, Size: transfer.Size, Batch: batch, Count: count));
     }
 

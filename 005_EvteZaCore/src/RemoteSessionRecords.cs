@@ -7,8 +7,8 @@ public sealed record ChatMessage(string Text);
 public sealed record FileOffer(string Id, string Name, long Size);
 
 /// <summary>
-/// One step of a transfer on either side. State is "offered", "sending", "receiving",
-/// "completed", "canceled" or "failed".
+/// One step of a transfer on either side. State is "sending", "receiving", "completed",
+/// "canceled" or "failed".
 /// </summary>
 public sealed record FileProgress(string Id, string Name, long Transferred, long Size, string State);
 

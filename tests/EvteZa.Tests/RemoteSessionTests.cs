@@ -33,14 +33,23 @@ public sealed class RemoteSessionTests : IAsyncLifetime
 
     private sealed record Clipboard(string Text);
 
-    /// <summary>One side's session and everything it raised, in order.</summary>
+    /// <summary>One side's session and everything it and the broker's session updates raised, in order.</summary>
     private sealed class Side
     {
         private readonly Channel<object> events = Channel.CreateUnbounded<object>();
 
-        public Side(RemoteSession session)
+        public Side(RemoteSession session, SignalingClient client, string sessionId)
         {
             Session = session;
+            Client = client;
+            SessionId = sessionId;
+            client.EventReceived += message =>
+            {
+                if (message.Type == "session")
+                {
+                    Add(message.Read<SessionUpdate>());
+                }
+            };
             session.StatusChanged += Add;
             session.ChatReceived += Add;
             session.ClipboardReceived += text => Add(new Clipboard(text));
@@ -51,6 +60,10 @@ public sealed class RemoteSessionTests : IAsyncLifetime
         }
 
         public RemoteSession Session { get; }
+
+        public SignalingClient Client { get; }
+
+        public string SessionId { get; }
 
         private void Add(object raised) => events.Writer.TryWrite(raised);
 
@@ -112,7 +125,7 @@ public sealed class RemoteSessionTests : IAsyncLifetime
         var shared = new RemoteSession(target.Client, sharedUpdate with { Grants = sharedGrants ?? grants }, false);
         owned.Add(viewer);
         owned.Add(shared);
-        var sides = (new Side(viewer), new Side(shared));
+        var sides = (new Side(viewer, requester.Client, sessionId), new Side(shared, target.Client, sessionId));
         shared.SetFileClipboardEnabled(true);
         viewer.SetFileClipboardEnabled(true);
         await Task.WhenAll(shared.StartAsync(), viewer.StartAsync());
@@ -134,21 +147,22 @@ public sealed class RemoteSessionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ClipboardTextArrivesOnlyWhileBothSwitchesAreOn()
+    public async Task ClipboardTextFlowsFromTheGrantUntilEitherSwitchTurnsOff()
     {
         var (viewer, shared) = await StartAsync(All);
-        await viewer.Session.SendClipboardAsync("sender off");
-        viewer.Session.SetClipboardEnabled(true);
-        await viewer.Session.SendClipboardAsync("receiver off");
-        // The chat behind it shows that the receiver has handled it before its switch turns on.
-        await viewer.Session.SendChatAsync("then");
-        await shared.NextAsync<ChatMessage>();
-        shared.Session.SetClipboardEnabled(true);
-        await viewer.Session.SendClipboardAsync("both on");
+        await viewer.Session.SendClipboardAsync("granted");
+        Assert.Equal("granted", (await shared.NextAsync<Clipboard>()).Found.Text);
+        await shared.Session.SendClipboardAsync("both ways");
+        Assert.Equal("both ways", (await viewer.NextAsync<Clipboard>()).Found.Text);
 
-        var (received, before) = await shared.NextAsync<Clipboard>();
-        Assert.Equal("both on", received.Text);
-        Assert.DoesNotContain(before, raised => raised is Clipboard);
+        shared.Session.SetClipboardEnabled(false);
+        await viewer.Session.SendClipboardAsync("receiver off");
+        await shared.Session.SendClipboardAsync("sender off");
+        // The chats behind them show that each receiver has handled them.
+        await viewer.Session.SendChatAsync("then");
+        await shared.Session.SendChatAsync("then");
+        Assert.DoesNotContain((await shared.NextAsync<ChatMessage>()).Before, raised => raised is Clipboard);
+        Assert.DoesNotContain((await viewer.NextAsync<ChatMessage>()).Before, raised => raised is Clipboard);
     }
 
     [Fact]
@@ -192,13 +206,17 @@ public sealed class RemoteSessionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ThePeersDisposeGivesDisconnectedAndEndsTheViewersChoices()
+    public async Task AnEndReachesThePeerAsTheBrokersEndedUpdateAndNotAsADisconnect()
     {
         var (viewer, shared) = await StartAsync(All);
         await shared.Session.DisposeAsync();
         Assert.False(shared.Session.Device!.Capturing);
-        await viewer.UntilStatusAsync("rtc_disconnected");
-        await Assert.ThrowsAsync<InvalidOperationException>(() => viewer.Session.SetQualityAsync("low"));
+        await shared.Client.InvokeAsync<JsonElement>("end", new { shared.SessionId }, Timeout());
+
+        var (ended, before) = await viewer.NextAsync<SessionUpdate>();
+        Assert.Equal("ended", ended.State);
+        Assert.Null(ended.Reason);
+        Assert.DoesNotContain("rtc_disconnected", before);
     }
 
     [Fact]
@@ -207,7 +225,7 @@ public sealed class RemoteSessionTests : IAsyncLifetime
         var (viewer, shared) = await StartAsync(All);
         var source = WriteFile("picture.bin", 100_000);
         await viewer.Session.SendFileAsync(source);
-        Assert.Equal("offered", (await viewer.NextAsync<FileProgress>()).Found.State);
+        Assert.Equal("sending", (await viewer.NextAsync<FileProgress>()).Found.State);
         var offer = (await shared.NextAsync<FileOffer>()).Found;
         Assert.Equal(("picture.bin", 100_000L), (offer.Name, offer.Size));
 
@@ -219,7 +237,7 @@ public sealed class RemoteSessionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ARejectedOfferIsCanceledOnBothSides()
+    public async Task AnOfferRejectedOrWithdrawnIsCanceledOnBothSides()
     {
         var (viewer, shared) = await StartAsync(All);
         await viewer.Session.SendFileAsync(WriteFile("notes.txt", 10));
@@ -228,6 +246,15 @@ public sealed class RemoteSessionTests : IAsyncLifetime
         Assert.Equal("canceled", (await shared.NextAsync<FileProgress>()).Found.State);
         await viewer.NextAsync<FileProgress>(progress => progress.State == "canceled");
         await Assert.ThrowsAsync<InvalidOperationException>(() => shared.Session.AcceptFileAsync(offer.Id, Path.Combine(folder, "late.txt")));
+
+        // The sender withdraws an offer the peer hasn't answered.
+        await viewer.Session.SendFileAsync(WriteFile("draft.txt", 10));
+        var withdrawn = (await viewer.NextAsync<FileProgress>(progress => progress.State == "sending")).Found;
+        await shared.NextAsync<FileOffer>(offered => offered.Id == withdrawn.Id);
+        await viewer.Session.CancelFileAsync(withdrawn.Id);
+        Assert.Equal("canceled", (await viewer.NextAsync<FileProgress>()).Found.State);
+        var received = (await shared.NextAsync<FileProgress>()).Found;
+        Assert.Equal((withdrawn.Id, "canceled"), (received.Id, received.State));
     }
 
     [Fact]
@@ -242,7 +269,7 @@ public sealed class RemoteSessionTests : IAsyncLifetime
 
         await shared.Session.CancelFileAsync(offer.Id);
         Assert.Equal("canceled", (await shared.NextAsync<FileProgress>(progress => progress.State != "receiving")).Found.State);
-        var sender = (await viewer.NextAsync<FileProgress>(progress => progress.State != "sending" && progress.State != "offered")).Found;
+        var sender = (await viewer.NextAsync<FileProgress>(progress => progress.State != "sending")).Found;
         Assert.Equal("canceled", sender.State);
         Assert.True(sender.Transferred < offer.Size);
         Assert.False(File.Exists(target));
