@@ -287,10 +287,8 @@ public sealed class RemoteSession : IAsyncDisposable
         }
     }
 
-    private void OnDisconnected() => Close();
-
     /// <summary>This side's signaling socket dropped: reported once, and never after DisposeAsync.</summary>
-    private void Close()
+    private void OnDisconnected()
     {
         if (Interlocked.CompareExchange(ref _closed, 1, 0) == 0)
         {
