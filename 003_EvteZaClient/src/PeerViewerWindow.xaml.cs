@@ -111,7 +111,7 @@ public partial class PeerViewerWindow : Window
 
     /// <summary>
     /// Scale changes made before connection or during shutdown are ignored, and the selection is
-    /// not sent again later. Exceptions from SetScaleAsync are not caught here.
+    /// not sent again later. A scale that fails to send is ignored too: no text tells of it.
     /// </summary>
     private async void OnScaleChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs args)
     {
@@ -126,7 +126,15 @@ public partial class PeerViewerWindow : Window
             return;
         }
 
-        await _remote.SetScaleAsync(scale);
+        try
+        {
+            await _remote.SetScaleAsync(scale);
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException
+            or SignalingException or System.Net.WebSockets.WebSocketException)
+        {
+            // A failing or closing session is reported by the owner.
+        }
     }
 
     private void UpdateControlState()
@@ -162,7 +170,8 @@ public partial class PeerViewerWindow : Window
         {
             await _remote.SetQualityAsync(mode);
         }
-        catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException)
+        catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException
+            or SignalingException or System.Net.WebSockets.WebSocketException)
         {
             // The failure message is not shown when it arrives after a disconnect or dismissal has
             // begun.
@@ -185,7 +194,8 @@ public partial class PeerViewerWindow : Window
         {
             await _remote.SelectMonitorAsync(monitor.Id);
         }
-        catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException)
+        catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException
+            or SignalingException or System.Net.WebSockets.WebSocketException)
         {
             if (!_dismissing)
             {
