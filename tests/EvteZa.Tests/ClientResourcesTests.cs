@@ -21,7 +21,7 @@ public class ClientResourcesTests
         {
             root = root.Parent ?? throw new DirectoryNotFoundException("EvteZa.slnx not found above the test output.");
         }
-        var keys = Directory.GetFiles(Path.Combine(root.FullName, "003_EvteZaClient", "src"), "*.xaml")
+        var keys = Directory.GetFiles(Path.Combine(root.FullName, "EvteZa.Client", "src"), "*.xaml")
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"\{DynamicResource (\w+)\}"))
             .Select(match => match.Groups[1].Value)
             .Concat(File.ReadLines(Path.Combine(root.FullName, "..", "shared", "resource-keys.txt"))
