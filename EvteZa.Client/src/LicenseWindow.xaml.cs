@@ -65,8 +65,7 @@ public partial class LicenseWindow : Window
     {
         // This reapplies the current status so the culture-formatted texts are rebuilt. The
         // DynamicResource keys update by themselves, but strings built with string.Format do not.
-        var usage = _usage;
-        UpdateUsage(usage);
+        UpdateUsage(_usage);
     }
 
     private void UpdateUsage(PeerUsageStatus? usage)

@@ -46,10 +46,10 @@ public partial class PeerConnectWindow : Window
 
     private void OnSubmit(object sender, RoutedEventArgs args)
     {
-        bool clipboard = RequestFileClipboardBox.IsChecked == true;
+        bool fileClipboard = RequestFileClipboardBox.IsChecked == true;
         // View is always requested; the single clipboard checkbox grants both clipboard values
         // together.
-        var grants = new Grants(true, RequestControlBox.IsChecked == true, clipboard, clipboard);
+        var grants = new Grants(true, RequestControlBox.IsChecked == true, fileClipboard, fileClipboard);
         if (FixedAccessModeCheck.IsChecked == true)
         {
             SubmitFixedAccess(grants);

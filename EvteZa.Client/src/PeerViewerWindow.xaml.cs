@@ -3,7 +3,6 @@ using EvteZa.Localization;
 using EvteZa.Protocol;
 using System.Windows;
 using System.Windows.Controls;
-using PInput = System.Windows.Input;
 
 namespace EvteZa.Client;
 
@@ -141,12 +140,12 @@ public partial class PeerViewerWindow : Window
     {
         // The toggle is intent and shows the hint. Only while the viewer is
         // also active is the actual local control enabled.
-        bool controling = _connected && _controlGranted && PeerControlToggle.IsChecked == true
+        bool controlling = _connected && _controlGranted && PeerControlToggle.IsChecked == true
             && !_dismissing && !_closingRequested;
-        PeerControlHintText.Visibility = controling ? Visibility.Visible : Visibility.Collapsed;
+        PeerControlHintText.Visibility = controlling ? Visibility.Visible : Visibility.Collapsed;
         // Deactivating the window turns control off without clearing the toggle, and reactivating
         // turns it back on.
-        bool active = controling && IsActive;
+        bool active = controlling && IsActive;
         // SetControlEnabled is called only on a real transition, so repeated activation events do
         // not send the same state again.
         if (active == _controlActive)

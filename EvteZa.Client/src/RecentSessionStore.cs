@@ -93,7 +93,7 @@ internal sealed class RecentSessionStore
         string normalized = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_folder)).ToUpperInvariant();
         byte[] identity = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(normalized));
         string suffix = Convert.ToHexString(identity);
-        using var owner = new System.Threading.Mutex(false, "Local\\FenroRix.RecentSessions." + suffix);
+        using var mutex = new System.Threading.Mutex(false, "Local\\FenroRix.RecentSessions." + suffix);
         bool locked = false;
         try
         {
@@ -101,7 +101,7 @@ internal sealed class RecentSessionStore
             {
                 // Waits at most two seconds, then gives up with an IOException instead of
                 // blocking.
-                locked = owner.WaitOne(TimeSpan.FromSeconds(2));
+                locked = mutex.WaitOne(TimeSpan.FromSeconds(2));
             }
             catch (System.Threading.AbandonedMutexException)
             {
@@ -142,7 +142,7 @@ internal sealed class RecentSessionStore
         {
             if (locked)
             {
-                owner.ReleaseMutex();
+                mutex.ReleaseMutex();
             }
         }
     }

@@ -45,7 +45,7 @@ internal sealed record ClientSettings
 
     /// <summary>
     /// Prefers a current-user absolute path for developer/portability overrides, then falls back to
-    /// LocalApplicationData for the original per-user, per-machine settings location.
+    /// LocalApplicationData for the default per-user, per-machine settings location.
     /// </summary>
     private static string ResolveFolder()
     {
@@ -95,20 +95,20 @@ internal sealed record ClientSettings
     {
         Directory.CreateDirectory(Folder);
         // A unique name keeps concurrent saves from sharing one temporary file.
-        var candidate = Path.Combine(Folder, $"client-settings-{Guid.NewGuid():N}.tmp");
+        var temporaryPath = Path.Combine(Folder, $"client-settings-{Guid.NewGuid():N}.tmp");
         try
         {
             // Write a temporary file first; never leave the protected-token store truncated.
-            File.WriteAllText(candidate, JsonSerializer.Serialize(this));
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(this));
             // The move replaces the settings file in one step, so readers see either the old or
             // the new content.
-            File.Move(candidate, SettingsPath, overwrite: true);
+            File.Move(temporaryPath, SettingsPath, overwrite: true);
         }
         finally
         {
             // After a successful move the temporary file no longer exists and Delete does nothing;
             // after a failed write it removes the partial file.
-            File.Delete(candidate);
+            File.Delete(temporaryPath);
         }
     }
 

@@ -71,7 +71,7 @@ public partial class SettingsWindow : Window
         // Captured before the code box is overwritten so the check can tell if an active code was
         // just removed. Only that change resets the permission boxes, so choices still being made
         // survive other refreshes.
-        bool hadPassword = FixedAccessCodeBox.Text.Length > 0;
+        bool hadCode = FixedAccessCodeBox.Text.Length > 0;
         FixedAccessCodeBox.Text = active ? code : "";
         FixedAccessSetup.Visibility = active ? Visibility.Collapsed : Visibility.Visible;
         FixedAccessCodePanel.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
@@ -89,7 +89,7 @@ public partial class SettingsWindow : Window
             FixedClipboardCheck.IsChecked = grants.Clipboard;
             FixedFileClipboardCheck.IsChecked = fileClipboard;
         }
-        else if (hadPassword)
+        else if (hadCode)
         {
             FixedScreenCheck.IsChecked = false;
             FixedControlCheck.IsChecked = false;

@@ -61,7 +61,7 @@ public partial class SharingWindow : Window
 
     internal void SetPeer(string text)
     {
-        StrapPeer.Text = text;
+        SharingPeerText.Text = text;
     }
 
     internal void Dismiss()
@@ -163,14 +163,14 @@ public partial class SharingWindow : Window
 
     private void OnToggleControl(object sender, RoutedEventArgs args)
     {
-        bool disable = !_controlEnabled;
-        if (!SharingDisableControlButton.IsEnabled || ControlRequested?.Invoke(disable) != true)
+        bool enable = !_controlEnabled;
+        if (!SharingDisableControlButton.IsEnabled || ControlRequested?.Invoke(enable) != true)
         {
             return;
         }
-        _controlEnabled = disable;
+        _controlEnabled = enable;
         SharingDisableControlButton.SetResourceReference(ContentControl.ContentProperty,
-            disable ? "SharingDisableControl" : "SharingEnableControl");
+            enable ? "SharingDisableControl" : "SharingEnableControl");
     }
 
     private void OnDisconnect(object sender, RoutedEventArgs args)
