@@ -5,10 +5,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 /// <summary>
-/// Runtime '<c>tekst</c>' sözlük lokalizatörü: kurulum sözlüğü alır, UI dili
-/// <see cref="Culture"/> ile belirlenir ve çalışma-anı dil değişiminde bağlamaları
-/// bildirir (<c>Item[]</c>). Desteklenmeyen BCP-47 etiketi desteklenen en yakın
-/// dile düşer; dönüş değeri çözülen dildir.
+/// Run-time text dictionary localizer: it takes the texts when constructed, <see cref="Culture"/>
+/// sets the UI language, and a language change at run time notifies bindings (<c>Item[]</c>). An
+/// unsupported BCP-47 tag falls back to the nearest supported language, which
+/// <see cref="Resolve"/> returns.
 /// </summary>
 public sealed class Localizer(
     IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> texts,

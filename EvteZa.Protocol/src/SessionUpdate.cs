@@ -2,11 +2,11 @@ using System.Text.Json.Serialization;
 
 namespace EvteZa.Protocol;
 
-/// SessionUpdate IceServers: ICE-сервера для WebRTC (stun/turn), пуш клиенту.
-/// TechnicianName: имя специалиста, подключившегося к сессии. null — к сессии
-/// не присоединён.
-/// IsPeer: пуш пир-собеседнику, не клиенту сессии; в JSON не пишется,
-/// пока равен false.
+/// <summary>
+/// IceServers: the ICE servers for WebRTC (STUN/TURN), pushed to the client.
+/// TechnicianName: the name of the technician who joined the session; null while none has.
+/// IsPeer: pushed to a peer, not to a support session's client; left out of the JSON while false.
+/// </summary>
 public sealed record SessionUpdate(
     string SessionId,
     string State,
@@ -17,8 +17,10 @@ public sealed record SessionUpdate(
     IceServer[]? IceServers = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool IsPeer = false)
 {
-    /// Время автоматического завершения Free-сессии. null — слот не связан;
-    /// в JSON не пишется, пока равен null.
+    /// <summary>
+    /// When a free session ends on its own; null while no slot is bound. Left out of the JSON while
+    /// null.
+    /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public DateTimeOffset? FreeSessionEndsAt { get; init; }
 }
