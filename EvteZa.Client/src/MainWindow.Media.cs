@@ -146,9 +146,8 @@ public partial class MainWindow
     bool accepted,
     Grants grants)
   {
-    var request = new { sessionId, accepted, grants };
     using var timeout = CreateCommandTimeout();
-    await socket.InvokeAsync<JsonElement>("decide", request, timeout.Token);
+    await socket.InvokeAsync<JsonElement>("decide", new { sessionId, accepted, grants }, timeout.Token);
   }
 
   private async Task HandleSessionUpdateAsync(SignalingClient socket, SessionUpdate update)
@@ -229,7 +228,7 @@ public partial class MainWindow
   {
     // The file clipboard is only enabled when the approval that carried it belongs to this
     // session. Approval fields are cleared right after.
-    var mediaStarted =
+    var fileClipboardApproved =
       approvedSessionId == update.SessionId && approvedSessionFileClipboard;
     pendingSessionId = null;
     approvedSessionId = null;
@@ -322,7 +321,7 @@ public partial class MainWindow
       }
       RefreshSessionText();
       UpdateSessionControls();
-      media.SetFileClipboardEnabled(viewingPeer || mediaStarted);
+      media.SetFileClipboardEnabled(viewingPeer || fileClipboardApproved);
       await media.StartAsync();
     }
     catch (Exception exception)

@@ -54,8 +54,8 @@ public partial class MainWindow
       object request = requestFixed
         ? new { connectionId = requestTarget, password = requestPassword, grants = requestGrants }
         : new { connectionId = requestTarget, pin = requestPassword, grants = requestGrants };
-      string pathMethod = requestFixed ? "connectFixedAccess" : "connect";
-      var result = await socket.InvokeAsync<ConnectResult>(pathMethod, request, timeout.Token);
+      string command = requestFixed ? "connectFixedAccess" : "connect";
+      var result = await socket.InvokeAsync<ConnectResult>(command, request, timeout.Token);
       if (closing || outgoingPeer != pending || signaling != socket)
       {
         return;
@@ -141,12 +141,12 @@ public partial class MainWindow
       case "accepted":
         // The peer may grant less than requested but never more, and screen viewing is required.
         // Any extra grant ends the session.
-        var sameGrants =
+        var grantsWithinRequest =
           update.Grants.Screen &&
           (!update.Grants.Control || pending.Grants.Control) &&
           (!update.Grants.Files || pending.Grants.Files) &&
           (!update.Grants.Clipboard || pending.Grants.Clipboard);
-        if (!sameGrants)
+        if (!grantsWithinRequest)
         {
           await DisconnectAsync();
           SetStatus("StatusError");

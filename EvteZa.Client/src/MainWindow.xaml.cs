@@ -306,9 +306,9 @@ public partial class MainWindow : Window
       return;
     }
 
-    var formatted = current.ConnectionId;
+    var id = current.ConnectionId;
     // For example "123456789" becomes "123 456 789".
-    IdValue.Text = $"{formatted[..3]} {formatted[3..6]} {formatted[6..]}";
+    IdValue.Text = $"{id[..3]} {id[3..6]} {id[6..]}";
     var left = current.ExpiresAt - DateTimeOffset.UtcNow;
     // The PIN shows as "—" once it has expired or has been used by a consent request.
     var hasPin = pinUsable && left > TimeSpan.Zero;
